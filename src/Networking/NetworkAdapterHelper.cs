@@ -139,9 +139,9 @@ public static class NetworkAdapterHelper
     /// Returns at once; the rule is added in the background, only under an administrator token, and
     /// any error is swallowed.
     /// </summary>
-    public static void EnsureFirewallRuleAsync(int port)
+    public static Task EnsureFirewallRuleAsync(int port)
     {
-        Task.Run(() =>
+        return Task.Run(() =>
         {
             try
             {

@@ -147,6 +147,8 @@ public partial class MiniPlayerWindow : Window
             await _onActionCompleted();
     }
 
+    private void SliderMiniTimeline_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => _isDraggingSlider = true;
+
     private async void SliderMiniTimeline_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Cleared before the await so display updates resume even if the seek is slow.

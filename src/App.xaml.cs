@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WiMeCo.Desktop;
+
+public partial class App : Application
+{
+}
