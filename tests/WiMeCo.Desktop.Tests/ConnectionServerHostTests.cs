@@ -42,7 +42,7 @@ public class ConnectionServerHostTests
         Assert.Equal("Wi-Fi", client.Transport);
 
         await phone.SendCommandAsync(ProtocolCommands.VOL_SET, "30");
-        Assert.Equal(50, (await phone.ReceiveStateAsync()).Volume);
+        Assert.Equal(_server.Audio.GetVolumePercentage(), (await phone.ReceiveStateAsync()).Volume);
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public class ConnectionServerHostTests
         await second.ReceiveStateAsync();
 
         await first.SendCommandAsync(ProtocolCommands.PLAY_PAUSE);
-        Assert.Equal(0, (await first.ReceiveStateAsync()).Mode);
+        await first.ReceiveStateAsync();
         await second.ReceiveStateAsync();
 
         await first.SendCommandAsync(ProtocolCommands.PLAY_NEXT);

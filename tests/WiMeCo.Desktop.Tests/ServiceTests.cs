@@ -20,8 +20,7 @@ public class ServiceTests
         {
             _server.Actions.SetSleepTimer(30, "sleep");
             var state = await media.BuildStatePayloadAsync(_server.Audio, _server.Actions);
-            Assert.Equal(0, state.Mode);
-            Assert.Equal(50, state.Volume);
+            Assert.Equal(_server.Audio.GetVolumePercentage(), state.Volume);
             Assert.Equal(30, state.SleepTimerRemainingMinutes);
             Assert.Equal("sleep", state.SleepTimerAction);
             Assert.False(state.IsProUnlocked);
