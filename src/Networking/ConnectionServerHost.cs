@@ -47,7 +47,8 @@ namespace WiMeCo.Desktop.Networking
         {
             Stop();
             cts = new CancellationTokenSource();
-            int activePort = AppSettingsService.Current.Port;
+            // A port taken since it was settled is replaced by a free one, as at load.
+            int activePort = AppSettingsService.Current.Port = NetworkAdapterHelper.FindAvailablePort(AppSettingsService.Current.Port);
             
             _ = NetworkAdapterHelper.EnsureFirewallRuleAsync(activePort);
 
@@ -262,7 +263,7 @@ namespace WiMeCo.Desktop.Networking
                 {
                     bluetoothListener = new StreamSocketListener();
                     bluetoothListener.ConnectionReceived += OnBluetoothConnectionReceived;
-                    await bluetoothListener.BindServiceNameAsync(rfcommProvider.ServiceId.AsString(), SocketProtectionLevel.PlainSocket);
+                    await bluetoothListener.BindServiceNameAsync(rfcommProvider.ServiceId.AsString(), SocketProtectionLevel.BluetoothEncryptionWithAuthentication);
                     rfcommProvider.StartAdvertising(bluetoothListener, true);
                     IsBluetoothActive = true;
                 }
@@ -303,7 +304,7 @@ namespace WiMeCo.Desktop.Networking
                 {
                     int read = await reader.ReadAsync(charBuf, 0, charBuf.Length);
                     if (read <= 0) break;
-                    if (read == 1 && charBuf[0] >= 'd' && charBuf[0] <= 'k') { await HandleSingleByteCommandAsync((byte)charBuf[0]); await SendCurrentStateToClientAsync(session); continue; }
+                    if (read == 1 && sb.Length == 0 && charBuf[0] >= 'd' && charBuf[0] <= 'k') { await HandleSingleByteCommandAsync((byte)charBuf[0]); await SendCurrentStateToClientAsync(session); continue; }
                     sb.Append(charBuf, 0, read);
                     string fragment = sb.ToString();
                     int nlIndex;

@@ -154,7 +154,8 @@ public static class NetworkAdapterHelper
                     UseShellExecute = false
                 };
                 // Waits at most three seconds for netsh to finish.
-                System.Diagnostics.Process.Start(psi)?.WaitForExit(3000);
+                using var netsh = System.Diagnostics.Process.Start(psi);
+                netsh?.WaitForExit(3000);
             }
             catch { }
         });

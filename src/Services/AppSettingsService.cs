@@ -62,7 +62,8 @@ public static class AppSettingsService
                 }
             }
         }
-        catch { }
+        // An unreadable file is copied aside first, so the fresh defaults saved below do not erase it.
+        catch { try { File.Copy(SettingsPath, SettingsPath + ".bak", true); } catch { } }
 
         // Reached for a missing, unreadable or null-deserialized file. The Save below then
         // overwrites that file with fresh defaults.

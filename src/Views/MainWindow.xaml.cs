@@ -288,10 +288,11 @@ namespace WiMeCo.Desktop.Views {
                     // since it can exceed the maximum.
                     SliderTimeline.Maximum = state.DurationSeconds > 0 ? state.DurationSeconds : 100;
                     SliderTimeline.Value = Math.Min(state.PositionSeconds, SliderTimeline.Maximum);
-                    // The cast drops fractional seconds. mm is the minutes component, so 3725 s
-                    // shows as 02:05.
-                    LblTimeCurrent.Text = TimeSpan.FromSeconds((long)state.PositionSeconds).ToString(@"mm\:ss");
-                    LblTimeTotal.Text = TimeSpan.FromSeconds((long)state.DurationSeconds).ToString(@"mm\:ss");
+                    // The cast drops fractional seconds. Media of an hour or more shows hours too,
+                    // so 3725 s shows as 1:02:05.
+                    string timeFormat = state.DurationSeconds >= 3600 || state.PositionSeconds >= 3600 ? @"h\:mm\:ss" : @"mm\:ss";
+                    LblTimeCurrent.Text = TimeSpan.FromSeconds((long)state.PositionSeconds).ToString(timeFormat);
+                    LblTimeTotal.Text = TimeSpan.FromSeconds((long)state.DurationSeconds).ToString(timeFormat);
                 }
 
                 if (state.SleepTimerRemainingMinutes > 0) {

@@ -46,6 +46,27 @@ public class ConnectionServerHostTests
     }
 
     [Fact]
+    public async Task StartOnABusyPortServesOnAFreeOne()
+    {
+        using var busy = new TcpListener(IPAddress.Any, 0);
+        busy.Start();
+        AppSettingsService.Current.Port = ((IPEndPoint)busy.LocalEndpoint).Port;
+        try
+        {
+            _server.Host.Start();
+            Assert.NotEqual(((IPEndPoint)busy.LocalEndpoint).Port, AppSettingsService.Current.Port);
+            using var phone = new Phone();
+            await phone.Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{AppSettingsService.Current.Port}/?p={AppSettingsService.Current.PairingCode}"), Phone.Timeout());
+            await phone.ReceiveStateAsync();
+        }
+        finally
+        {
+            AppSettingsService.Current.Port = _server.Port;
+            _server.Host.Start();
+        }
+    }
+
+    [Fact]
     public async Task DiscoveryAnswersWithTheServerPort()
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
