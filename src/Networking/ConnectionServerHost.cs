@@ -257,8 +257,7 @@ namespace WiMeCo.Desktop.Networking
         {
             try
             {
-                var rfcommResult = await RfcommServiceProvider.CreateAsync(RfcommServiceId.FromUuid(BluetoothServiceUuid));
-                rfcommProvider = rfcommResult;
+                rfcommProvider = await RfcommServiceProvider.CreateAsync(RfcommServiceId.FromUuid(BluetoothServiceUuid));
                 if (rfcommProvider != null)
                 {
                     bluetoothListener = new StreamSocketListener();
@@ -346,9 +345,9 @@ namespace WiMeCo.Desktop.Networking
             if (client == null || client.SendAsync == null) return;
             try
             {
-                bool isPhoneClassic = string.Equals(client.Transport, "Bluetooth", StringComparison.OrdinalIgnoreCase);
+                bool isBluetoothClient = string.Equals(client.Transport, "Bluetooth", StringComparison.OrdinalIgnoreCase);
                 
-                var payload = await mediaService.BuildStatePayloadAsync(audioService, systemActions, client.LastArtHash, isPhoneClassic);
+                var payload = await mediaService.BuildStatePayloadAsync(audioService, systemActions, client.LastArtHash, isBluetoothClient);
                 payload.ServerAction = customServerAction;
                 if (!string.IsNullOrWhiteSpace(payload.ImgBase64) && !string.IsNullOrWhiteSpace(payload.ArtHash)) client.LastArtHash = payload.ArtHash;
 
@@ -373,31 +372,31 @@ namespace WiMeCo.Desktop.Networking
 
                 switch (request.Mode)
                 {
-                    case "playPause": await mediaService.PlayPauseAsync(); break;
-                    case "playNext": await mediaService.NextAsync(); break;
-                    case "playPrev": await mediaService.PrevAsync(); break;
-                    case "volUp": audioService.VolumeUp(); break;
-                    case "volDown": audioService.VolumeDown(); break;
-                    case "volSet": if (int.TryParse(request.Data, out int setVol)) audioService.SetVolumePercentage(setVol); break;
-                    case "muteUnmute": audioService.ToggleMute(); break;
-                    case "startPlayer": systemActions.StartDefaultPlayer(); return;
-                    case "Clipboard": systemActions.HandleReceivedClipboardOrUrl(request.Data); return;
-                    case "seekTo": if (AppSettingsService.IsProActive && int.TryParse(request.Data, out int secs)) await mediaService.SeekToSecondsAsync(secs); break;
-                    case "ffwd": await mediaService.SeekRelativeSecondsAsync(10); break;
-                    case "frew": await mediaService.SeekRelativeSecondsAsync(-10); break;
-                    case "fullscreen": systemActions.ExecutePlayerHotkey("fullscreen"); return;
-                    case "hotkey": if (AppSettingsService.IsProActive) systemActions.ExecutePlayerHotkey(request.Data); return;
-                    case "mousemove":
+                    case ProtocolCommands.PLAY_PAUSE: await mediaService.PlayPauseAsync(); break;
+                    case ProtocolCommands.PLAY_NEXT: await mediaService.NextAsync(); break;
+                    case ProtocolCommands.PLAY_PREV: await mediaService.PrevAsync(); break;
+                    case ProtocolCommands.VOL_UP: audioService.VolumeUp(); break;
+                    case ProtocolCommands.VOL_DOWN: audioService.VolumeDown(); break;
+                    case ProtocolCommands.VOL_SET: if (int.TryParse(request.Data, out int setVol)) audioService.SetVolumePercentage(setVol); break;
+                    case ProtocolCommands.MUTE_UNMUTE: audioService.ToggleMute(); break;
+                    case ProtocolCommands.PLAYER_START: systemActions.StartDefaultPlayer(); return;
+                    case ProtocolCommands.CLIPBOARD: systemActions.HandleReceivedClipboardOrUrl(request.Data); return;
+                    case ProtocolCommands.SEEK_TO: if (AppSettingsService.IsProActive && int.TryParse(request.Data, out int secs)) await mediaService.SeekToSecondsAsync(secs); break;
+                    case ProtocolCommands.FAST_FORWARD: await mediaService.SeekRelativeSecondsAsync(10); break;
+                    case ProtocolCommands.FAST_REWIND: await mediaService.SeekRelativeSecondsAsync(-10); break;
+                    case ProtocolCommands.TOGGLE_FULLSCREEN: systemActions.ExecutePlayerHotkey("fullscreen"); return;
+                    case ProtocolCommands.PLAYER_HOTKEY: if (AppSettingsService.IsProActive) systemActions.ExecutePlayerHotkey(request.Data); return;
+                    case ProtocolCommands.MOUSE_MOVE:
                         if (AppSettingsService.IsProActive && !string.IsNullOrWhiteSpace(request.Data)) { var parts = request.Data.Split('|'); if (parts.Length == 2 && int.TryParse(parts[0], out int dx) && int.TryParse(parts[1], out int dy)) systemActions.MoveMouseRelative(dx, dy); }
                         return;
-                    case "mouseclick": if (AppSettingsService.IsProActive) systemActions.PerformMouseClickOrScroll(request.Data); return;
-                    case "kbtext": if (AppSettingsService.IsProActive) systemActions.HandleKeyboardTextOrSearch(request.Data); return;
-                    case "selectSession": if (AppSettingsService.IsProActive) mediaService.SelectSession(request.Data); break;
-                    case "sleepTimer":
+                    case ProtocolCommands.MOUSE_CLICK: if (AppSettingsService.IsProActive) systemActions.PerformMouseClickOrScroll(request.Data); return;
+                    case ProtocolCommands.KEYBOARD_TEXT: if (AppSettingsService.IsProActive) systemActions.HandleKeyboardTextOrSearch(request.Data); return;
+                    case ProtocolCommands.SELECT_SESSION: if (AppSettingsService.IsProActive) mediaService.SelectSession(request.Data); break;
+                    case ProtocolCommands.SLEEP_TIMER:
                         if (AppSettingsService.IsProActive && !string.IsNullOrWhiteSpace(request.Data)) { var parts = request.Data.Split('|'); if (int.TryParse(parts[0], out int mins)) systemActions.SetSleepTimer(mins, parts.Length > 1 ? parts[1] : "sleep"); }
                         break;
-                    case "powerAction": if (AppSettingsService.IsProActive) systemActions.ExecutePowerAction(request.Data); return;
-                    case "proHandshake":
+                    case ProtocolCommands.POWER_ACTION: if (AppSettingsService.IsProActive) systemActions.ExecutePowerAction(request.Data); return;
+                    case ProtocolCommands.PRO_HANDSHAKE:
                         bool verified = CryptoService.VerifyProHandshake(request.Data, request.Data, AppSettingsService.Current.PairingCode.ToString());
                         AppSettingsService.SetProUnlocked(verified); ProStatusUpdated?.Invoke(); break;
                 }
@@ -411,7 +410,7 @@ namespace WiMeCo.Desktop.Networking
             foreach (var client in connectedClients.Values.ToList()) await SendCurrentStateToClientAsync(client, customServerAction);
         }
 
-        public async Task RequestConnectedPhoneToOpenPaywallAsync() { await BroadcastStateToAllClientsAsync("openPaywall"); }
+        public async Task RequestConnectedPhoneToOpenPaywallAsync() { await BroadcastStateToAllClientsAsync(ProtocolCommands.OPEN_PAYWALL); }
         public void Dispose() => Stop();
     }
 }

@@ -121,7 +121,7 @@ public sealed class HybridMediaService
         catch { }
     }
 
-    public async Task<PlayerStatePayload> BuildStatePayloadAsync(AudioService audio, SystemActionService actions, string lastArtHash = "", bool isPhoneClassic = false)
+    public async Task<PlayerStatePayload> BuildStatePayloadAsync(AudioService audio, SystemActionService actions, string lastArtHash = "", bool isBluetoothClient = false)
     {
         var payload = new PlayerStatePayload
         {
@@ -179,7 +179,7 @@ public sealed class HybridMediaService
                 if (art.Length > 0)
                 {
                     payload.ArtHash = Convert.ToHexString(SHA256.HashData(art));
-                    if (!isPhoneClassic && payload.ArtHash != lastArtHash) payload.ImgBase64 = Convert.ToBase64String(art);
+                    if (!isBluetoothClient && payload.ArtHash != lastArtHash) payload.ImgBase64 = Convert.ToBase64String(art);
                 }
             }
         }
