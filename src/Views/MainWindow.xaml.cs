@@ -288,11 +288,10 @@ namespace WiMeCo.Desktop.Views {
                     // since it can exceed the maximum.
                     SliderTimeline.Maximum = state.DurationSeconds > 0 ? state.DurationSeconds : 100;
                     SliderTimeline.Value = Math.Min(state.PositionSeconds, SliderTimeline.Maximum);
-                    // The cast drops fractional seconds. Media of an hour or more shows hours too,
-                    // so 3725 s shows as 1:02:05.
+                    // Media of an hour or more shows hours too, so 3725 s shows as 1:02:05.
                     string timeFormat = state.DurationSeconds >= 3600 || state.PositionSeconds >= 3600 ? @"h\:mm\:ss" : @"mm\:ss";
-                    LblTimeCurrent.Text = TimeSpan.FromSeconds((long)state.PositionSeconds).ToString(timeFormat);
-                    LblTimeTotal.Text = TimeSpan.FromSeconds((long)state.DurationSeconds).ToString(timeFormat);
+                    LblTimeCurrent.Text = TimeSpan.FromSeconds(state.PositionSeconds).ToString(timeFormat);
+                    LblTimeTotal.Text = TimeSpan.FromSeconds(state.DurationSeconds).ToString(timeFormat);
                 }
 
                 if (state.SleepTimerRemainingMinutes > 0) {
@@ -422,9 +421,8 @@ namespace WiMeCo.Desktop.Views {
 
         private void BtnOpenSettings_Click(object sender, RoutedEventArgs e) {
             var settingsWin = new SettingsWindow { Owner = this };
-            bool? result = settingsWin.ShowDialog();
             // The layout is reapplied only when the settings dialog was accepted.
-            if (result == true) {
+            if (settingsWin.ShowDialog() == true) {
                 _miniPlayer?.ApplyModeLayout();
             }
         }

@@ -154,8 +154,7 @@ public partial class MiniPlayerWindow : Window
         // Cleared before the await so display updates resume even if the seek is slow.
         _isDraggingSlider = false;
         // The cast truncates, so 93.8 seeks to 93.
-        int seekSecond = (int)SliderMiniTimeline.Value;
-        await _mediaService.SeekToSecondsAsync(seekSecond);
+        await _mediaService.SeekToSecondsAsync((int)SliderMiniTimeline.Value);
         if (_onActionCompleted != null)
             await _onActionCompleted();
     }
